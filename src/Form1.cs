@@ -118,7 +118,7 @@ namespace getexifmap
 			ulong i = 0;
 			// Builds an unsigned value from four little-endian bytes, keeping only the low 8 bits
 			// of each char; bytes 0x10,0x27,0x00,0x00 give 10000.
-			i = (ulong)(array[idx + 0] & 0xff) + (ulong)((array[idx + 1] & 0xff) << 8) + (ulong)((array[idx + 2] & 0xff) << 16) + (ulong)((array[idx + 3] & 0xff) << 24);
+			i = (ulong)(array[idx + 0] & 0xff) + (ulong)((array[idx + 1] & 0xff) << 8) + (ulong)((array[idx + 2] & 0xff) << 16) + ((ulong)(array[idx + 3] & 0xff) << 24);
 			return i;
 		}
 

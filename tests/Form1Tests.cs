@@ -110,5 +110,11 @@ namespace getexifmap.Tests
 			Assert.Contains("緯度:  []", items);
 			Assert.Equal(NoPosition, items.Last());
 		}
+
+		[Fact]
+		public void ListsRationalPartsOfTwoToThe31OrMore()
+		{
+			Assert.Contains("レンズ焦点距離: 3", new DropForm().Drop("nogps.jpg"));
+		}
 	}
 }
