@@ -22,6 +22,11 @@ namespace getexifmap.Tests
 		{
 			string[] paths = photos.Select(p => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", p)).ToArray();
 			OnDragDrop(new DragEventArgs(new DataObject(DataFormats.FileDrop, paths), 0, 0, 0, DragDropEffects.All, DragDropEffects.None));
+			return Items();
+		}
+
+		public string[] Items()
+		{
 			return ((ListBox)Controls["Information"]).Items.Cast<string>().ToArray();
 		}
 	}
@@ -66,7 +71,7 @@ namespace getexifmap.Tests
 		{
 			DropForm form = new DropForm();
 			Assert.Equal("JPEG[GPS]MAP", form.Text);
-			Assert.Equal(new[] { Prompt }, ((ListBox)form.Controls["Information"]).Items.Cast<string>());
+			Assert.Equal(new[] { Prompt }, form.Items());
 		}
 
 		[Fact]
