@@ -129,7 +129,17 @@ namespace getexifmap
 			string[] filenames = (string[])e.Data.GetData(DataFormats.FileDrop,false);
 			foreach (string s in filenames)
 			{
-				Bitmap bmp = new Bitmap(s);
+				Bitmap bmp;
+				try
+				{
+					bmp = new Bitmap(s);
+				}
+				catch (ArgumentException ex)
+				{
+					// A file that is not an image is listed with the reason and skipped.
+					this.Information.Items.Add(s + ": " + ex.Message);
+					continue;
+				}
 				PropertyItem[] propertyitems = bmp.PropertyItems;
 				this.Information.Items.Add("----------------------------------");
 				this.Information.Items.Add("ファイルパス: " + s);
@@ -140,7 +150,7 @@ namespace getexifmap
 				foreach (PropertyItem p in propertyitems)
 				{
 					char[] obj = new char[32];
-					ulong[] uc = new ulong[8];
+					ulong[] uc = new ulong[Math.Max(8, p.Len / 4)];
 					string st,st2,st3;
 					string str;
 					int count,i,j;
@@ -190,7 +200,7 @@ namespace getexifmap
 							}
 							break ;
 						case 4:		// LONG
-							obj = new char[32];
+							obj = new char[Math.Max(32, p.Len)];
 							p.Value.CopyTo(obj,0);
 							for (i = 0;i < count;i++) uc[i] = getulong(obj,i * 4);
 							st = String.Format("{0}",uc[0]);
@@ -202,7 +212,7 @@ namespace getexifmap
 								}
 							break ;
 						case 5:		// RATIONAL
-							obj = new char[32];
+							obj = new char[Math.Max(32, p.Len)];
 							p.Value.CopyTo(obj,0);
 							// uc then holds numerator/denominator pairs: uc[0]/uc[1], uc[2]/uc[3],
 							// uc[4]/uc[5].

@@ -86,6 +86,7 @@ namespace getexifmap.Tests
 		public void ListsTagsAndOpensMap()
 		{
 			Browser("35.675000,139.762500");
+			// north.jpg also holds a six-pair ReferenceBlackWhite, longer than eight words.
 			string[] items = new DropForm().Drop("north.jpg");
 			foreach (string line in new[] { "メーカー: Canon", "機種: EOS 5D", "撮影日時: 2026:12:01 10:00:00", "Fナンバー: 2.8", "レンズ焦点距離: 50",
 				"実効画像幅: 16", "バージョン: 2.2.0.0", "緯度: N", "経度: E", "緯度: 35.675000 [35/1  40/1  30/1]",
@@ -99,11 +100,12 @@ namespace getexifmap.Tests
 		{
 			Browser("-33.868800,-151.209300");
 			Browser("35.675000,139.762500");
-			string[] items = new DropForm().Drop("south.jpg", "north.jpg");
+			string[] items = new DropForm().Drop("south.jpg", "note.txt", "north.jpg");
 			Opened("-33.868800,-151.209300");
 			Opened("35.675000,139.762500");
 			Assert.DoesNotContain(Prompt, items);
 			Assert.Equal(2, items.Count(i => i.StartsWith("ファイルパス: ")));
+			Assert.Contains(items, i => i.Contains("note.txt: "));
 		}
 
 		[Fact]
