@@ -18,10 +18,10 @@ namespace getexifmap
 			public int id;
 			public string tagname;
 
-			public tags(int p1,string p2)
+			public tags(int id,string tagname)
 				{
-					this.id = p1;
-					this.tagname = p2;
+					this.id = id;
+					this.tagname = tagname;
 				}
 		}
 
