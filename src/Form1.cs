@@ -146,7 +146,7 @@ namespace getexifmap
 				string ido = "";
 				string keido = "";
 				// Per-file signs for latitude and longitude, empty for north and east.
-				string ten1 = "",ten2 = "";
+				string idoSign = "",keidoSign = "";
 				foreach (PropertyItem p in propertyitems)
 				{
 					char[] obj = new char[32];
@@ -182,12 +182,12 @@ namespace getexifmap
 								case 1:		// GPSLatitudeRef
 									this.Information.Items.Add("緯度: " + str);
 									// A southern latitude becomes negative in the map query.
-									if (str == "S") ten1 = "-";
+									if (str == "S") idoSign = "-";
 									break ;
 								case 3:		// GPSLongitudeRef
 									this.Information.Items.Add("経度: " + str);
 									// A western longitude becomes negative in the map query.
-									if (str == "W") ten2 = "-";
+									if (str == "W") keidoSign = "-";
 									break ;
 								default:
 									for (i = 0; i < tag2table.Length; i++)
@@ -234,16 +234,16 @@ namespace getexifmap
 									}
 									if (p.Id == 2)
 									{
-										// The sign comes from ten1, which is set only if the
+										// The sign comes from idoSign, which is set only if the
 										// reference tag was read earlier in the same file.
-										ido = ten1 + st2;
+										ido = idoSign + st2;
 										this.Information.Items.Add("緯度: " + st2 + " [" + st3 + "]");
 									}
 									if (p.Id == 4)
 									{
-										// The sign comes from ten2, which is set only if the
+										// The sign comes from keidoSign, which is set only if the
 										// reference tag was read earlier in the same file.
-										keido = ten2 + st2;
+										keido = keidoSign + st2;
 										this.Information.Items.Add("経度: " + st2 + " [" + st3 + "]");
 									}
 									break ;
