@@ -149,8 +149,8 @@ namespace getexifmap
 				string idoSign = "",keidoSign = "";
 				foreach (PropertyItem p in propertyitems)
 				{
-					char[] obj = new char[32];
-					ulong[] uc = new ulong[Math.Max(8, p.Len / 4)];
+					char[] bytes = new char[32];
+					ulong[] words = new ulong[Math.Max(8, p.Len / 4)];
 					string st,st2,st3;
 					string str;
 					int count,i,j;
@@ -200,10 +200,10 @@ namespace getexifmap
 							}
 							break ;
 						case 4:		// LONG
-							obj = new char[Math.Max(32, p.Len)];
-							p.Value.CopyTo(obj,0);
-							for (i = 0;i < count;i++) uc[i] = getulong(obj,i * 4);
-							st = String.Format("{0}",uc[0]);
+							bytes = new char[Math.Max(32, p.Len)];
+							p.Value.CopyTo(bytes,0);
+							for (i = 0;i < count;i++) words[i] = getulong(bytes,i * 4);
+							st = String.Format("{0}",words[0]);
 							for (j = 0;j < tag4table.Length; j++)
 								if (tag4table[j].id == p.Id)
 								{
@@ -212,11 +212,11 @@ namespace getexifmap
 								}
 							break ;
 						case 5:		// RATIONAL
-							obj = new char[Math.Max(32, p.Len)];
-							p.Value.CopyTo(obj,0);
-							// uc then holds numerator/denominator pairs: uc[0]/uc[1], uc[2]/uc[3],
-							// uc[4]/uc[5].
-							for (i = 0;i < count;i++) uc[i] = getulong(obj,i * 4);
+							bytes = new char[Math.Max(32, p.Len)];
+							p.Value.CopyTo(bytes,0);
+							// words then holds numerator/denominator pairs: words[0]/words[1],
+							// words[2]/words[3], words[4]/words[5].
+							for (i = 0;i < count;i++) words[i] = getulong(bytes,i * 4);
 							switch(p.Id)
 							{
 								case 2:		// GPSLatitude
@@ -225,12 +225,12 @@ namespace getexifmap
 									st3 = "";
 									// Degrees, minutes and seconds each need a nonzero
 									// denominator; otherwise the text stays empty.
-									if ((uc[1] != 0)&&(uc[3] != 0)&&(uc[5] != 0))
+									if ((words[1] != 0)&&(words[3] != 0)&&(words[5] != 0))
 									{
 										// Degrees + minutes/60 + seconds/3600: 35/1, 40/1,
 										// 3000/100 gives 35 + 0.666667 + 0.008333 = 35.675000.
-										st2 = String.Format("{0:0.000000}",((double)uc[0]/uc[1] + ((double)uc[2]/uc[3])/60 + ((double)uc[4]/uc[5])/3600));
-										st3 = String.Format("{0:0}/{1:0}  {2:0}/{3:0}  {4:0}/{5:0}",uc[0],uc[1],uc[2],uc[3],uc[4],uc[5]);
+										st2 = String.Format("{0:0.000000}",((double)words[0]/words[1] + ((double)words[2]/words[3])/60 + ((double)words[4]/words[5])/3600));
+										st3 = String.Format("{0:0}/{1:0}  {2:0}/{3:0}  {4:0}/{5:0}",words[0],words[1],words[2],words[3],words[4],words[5]);
 									}
 									if (p.Id == 2)
 									{
@@ -251,7 +251,7 @@ namespace getexifmap
 									for (j = 0;j < tag5table.Length; j++)
 										if (tag5table[j].id == p.Id)
 										{
-											st2 = String.Format("{0}: {1}",tag5table[j].tagname,1.00 * uc[0] / uc[1]);
+											st2 = String.Format("{0}: {1}",tag5table[j].tagname,1.00 * words[0] / words[1]);
 											this.Information.Items.Add(st2);
 											break ;
 										}
