@@ -149,7 +149,7 @@ namespace getexifmap
 				string idoSign = "",keidoSign = "";
 				foreach (PropertyItem p in propertyitems)
 				{
-					char[] bytes = new char[32];
+					char[] bytes;
 					ulong[] words = new ulong[Math.Max(8, p.Len / 4)];
 					string st,st2,st3;
 					string str;
